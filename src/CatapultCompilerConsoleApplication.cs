@@ -25,6 +25,7 @@ namespace Console.CatapultCompiler
   using B3.XmlKit;
 
   using Client.Service.BuildNotifications;
+  using S = global::Console.CatapultCompiler.LocalizedStrings;
 
   public class CatapultCompilerConsoleApplication : ConsoleApplication
   {

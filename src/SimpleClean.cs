@@ -2,7 +2,6 @@ using System;
 
 using B3.CoreKit;
 using B3.ConsoleKit;
-using B3.ConsoleCatapultCompilerKit;
 
 
 namespace Console.CatapultCompiler
