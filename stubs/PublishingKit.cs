@@ -109,8 +109,7 @@ namespace B3.PublishingKit
           string name = file.ToRelative(SourceFolder).ToString();
           FileInfo local = new FileInfo(file.ToFileSystemPath());
           names.Add(name);
-          DateTime modified;
-          if (!OverwriteAllFiles && transport.RemoteSize(name, out modified) == local.Length && modified >= local.LastWriteTimeUtc)
+          if (!OverwriteAllFiles && transport.IsCurrent(name, local))
           {
             Log("Unchanged, not sent: " + name);
             continue;
@@ -161,8 +160,8 @@ namespace B3.PublishingKit
   /// <summary>One connection to a destination; names are '/' paths below its directory.</summary>
   internal abstract class Transport : IDisposable
   {
-    /// <summary>The remote file's size, -1 when it is missing.</summary>
-    public abstract long RemoteSize(string name, out DateTime modifiedUtc);
+    /// <summary>True when the remote file has the local file's size and is not older.</summary>
+    public abstract bool IsCurrent(string name, FileInfo local);
     public abstract void Put(string localPath, string name);
     public abstract IEnumerable<string> List(string folder);
     public abstract void Delete(string name);
@@ -183,11 +182,10 @@ namespace B3.PublishingKit
       mRoot = Path.GetFullPath(directory);
     }
 
-    public override long RemoteSize(string name, out DateTime modifiedUtc)
+    public override bool IsCurrent(string name, FileInfo local)
     {
       FileInfo info = new FileInfo(Path.Combine(mRoot, name));
-      modifiedUtc = info.Exists ? info.LastWriteTimeUtc : DateTime.MinValue;
-      return info.Exists ? info.Length : -1;
+      return info.Exists && info.Length == local.Length && info.LastWriteTimeUtc >= local.LastWriteTimeUtc;
     }
 
     public override void Put(string localPath, string name)
@@ -243,25 +241,33 @@ namespace B3.PublishingKit
       }
     }
 
-    public override long RemoteSize(string name, out DateTime modifiedUtc)
+    /// <summary>A server that refuses SIZE (as some do outside ASCII mode) is judged by MDTM alone.</summary>
+    public override bool IsCurrent(string name, FileInfo local)
     {
-      modifiedUtc = DateTime.MinValue;
       try
       {
-        long size;
-        using (FtpWebResponse response = (FtpWebResponse)Request(name, WebRequestMethods.Ftp.GetFileSize).GetResponse())
-        {
-          size = response.ContentLength;
-        }
         using (FtpWebResponse response = (FtpWebResponse)Request(name, WebRequestMethods.Ftp.GetDateTimestamp).GetResponse())
         {
-          modifiedUtc = response.LastModified.ToUniversalTime();
+          if (response.LastModified.ToUniversalTime() < local.LastWriteTimeUtc)
+          {
+            return false;
+          }
         }
-        return size;
       }
       catch (WebException)
       {
-        return -1;
+        return false;
+      }
+      try
+      {
+        using (FtpWebResponse response = (FtpWebResponse)Request(name, WebRequestMethods.Ftp.GetFileSize).GetResponse())
+        {
+          return response.ContentLength == local.Length;
+        }
+      }
+      catch (WebException)
+      {
+        return true;
       }
     }
 
@@ -324,17 +330,15 @@ namespace B3.PublishingKit
       }
     }
 
-    public override long RemoteSize(string name, out DateTime modifiedUtc)
+    public override bool IsCurrent(string name, FileInfo local)
     {
-      modifiedUtc = DateTime.MinValue;
       string path = mBase + "/" + name;
       if (!mClient.Exists(path))
       {
-        return -1;
+        return false;
       }
       Renci.SshNet.Sftp.SftpFileAttributes attributes = mClient.GetAttributes(path);
-      modifiedUtc = attributes.LastWriteTimeUtc;
-      return attributes.Size;
+      return attributes.Size == local.Length && attributes.LastWriteTimeUtc >= local.LastWriteTimeUtc;
     }
 
     public override void Put(string localPath, string name)
