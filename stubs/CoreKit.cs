@@ -77,7 +77,8 @@ namespace B3.CoreKit
     }
 
     public bool DoesFileExist() { return !IsEmpty && File.Exists(ToFileSystemPath()); }
-    public string GetFileName() { return Name; }
+    /// <summary>The file name without its extension.</summary>
+    public string GetFileName() { return Path.GetFileNameWithoutExtension(mPath); }
 
     public IUrl ToFolder()
     {

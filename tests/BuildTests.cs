@@ -121,6 +121,9 @@ namespace Tests
         // A target whose file is missing still gets its log, with the error.
         log.Load(p.Path2("Output/Gone/build.mclog"));
         Assert.Equal("10084", ((XmlElement)log.DocumentElement["Errors"].FirstChild).GetAttribute("ErrorID"));
+
+        p.Build("-target", "HTML5", "-log");
+        Assert.True(p.Has("Output/HTML5/HTML5.mclog"));
       }
     }
 

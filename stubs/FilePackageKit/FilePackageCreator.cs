@@ -31,12 +31,12 @@ namespace B3.FilePackageKit
       File.Delete(path);
       using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
       {
-        zip.CreateEntryFromFile(SourceUrl.ToFileSystemPath(), SourceUrl.GetFileName());
+        zip.CreateEntryFromFile(SourceUrl.ToFileSystemPath(), SourceUrl.Name);
         foreach (string folder in mRootFolders)
         {
           foreach (IUrl file in FileSystem.Shared.CollectFiles(root.AddFolder(folder), "*"))
           {
-            if (!exclude.IsMatch(file.GetFileName()))
+            if (!exclude.IsMatch(file.Name))
             {
               zip.CreateEntryFromFile(file.ToFileSystemPath(), file.ToRelative(root).ToString());
             }
