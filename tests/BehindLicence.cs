@@ -54,7 +54,8 @@ namespace Tests
     }
   }
 
-  /// <summary>A small project in a temporary folder: two topics and an HTML5 target.</summary>
+  /// <summary>A small project in a temporary folder: two topics and an HTML5 target. The folder
+  /// beside it with the suffix "_out" is removed with it.</summary>
   public class TestProject : IDisposable
   {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "jalrivel_" + Guid.NewGuid().ToString("N"));
@@ -93,8 +94,10 @@ namespace Tests
 
     public void Dispose()
     {
-      try { Directory.Delete(Folder, true); }
-      catch (IOException) { }
+      foreach (string folder in new[] { Folder, Folder + "_out" })
+      {
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+      }
     }
   }
 }

@@ -11,11 +11,11 @@ namespace Tests
   {
     private static BehindLicence Export(TestProject p, string attributes, params string[] args)
     {
-      p.Write("Project/Exports/E.flexp", "<CatapultExportProject DestinationPath=\"../out\" DestinationName=\"Copy\" " + attributes + " />");
+      p.Write("Project/Exports/E.flexp", ("<CatapultExportProject DestinationPath=\"{out}\" DestinationName=\"Copy\" " + attributes + " />").Replace("{out}", p.Folder + "_out"));
       return BehindLicence.Start(new[] { "-export", p.Project, "-settings", "E" }.Concat(args).ToArray());
     }
 
-    private static string Out(TestProject p, string relative) { return Path.Combine(p.Folder, "../out/Copy", relative); }
+    private static string Out(TestProject p, string relative) { return Path.Combine(p.Folder + "_out/Copy", relative); }
 
     [Fact]
     public void ExportsTheProjectAndWritesItsLog()
@@ -23,21 +23,20 @@ namespace Tests
       using (TestProject p = new TestProject())
       {
         p.Write("Output/HTML5/Topic.htm", "built");
-        BehindLicence app = Export(p, "ExportType=\"Template\" TemplateFolder=\"../out\" TemplateName=\"Copy\"", "-log");
+        BehindLicence app = Export(p, "ExportType=\"Template\" TemplateFolder=\"{out}\" TemplateName=\"Copy\"", "-log");
         Assert.Equal(0, app.Code);
         Assert.Equal(p.Read("Content/Sub/Other.htm"), File.ReadAllText(Out(p, "Content/Sub/Other.htm")));
         Assert.True(File.Exists(Out(p, "Project/Targets/HTML5.fltar")));
         Assert.False(Directory.Exists(Out(p, "Output")));
         string log = Directory.GetFiles(p.Path2("Project/Reports"), "Copy - *.mclog").Single();
         Assert.Contains("Exported Content/Topic.htm", File.ReadAllText(log));
-        Directory.Delete(Out(p, ""), true);
       }
     }
 
     [Theory]
     [InlineData("E.flexp", "", 3001)]
     [InlineData("<CatapultExportProject DestinationType=\"Sideways\" />", "", 3002)]
-    [InlineData("<CatapultExportProject DestinationPath=\"../out\" />", "", 3004)]
+    [InlineData("<CatapultExportProject DestinationPath=\"out\" />", "", 3004)]
     [InlineData("<CatapultExportProject ExportType=\"Template\" TemplateName=\"T\" />", "", 3007)]
     [InlineData("", "DestinationType=\"Xhtml\"", 3008)]
     [InlineData("", "DestinationType=\"Xhtml\" TargetPath=\"/no/such.fltar\"", 3009)]
@@ -81,7 +80,6 @@ namespace Tests
             Assert.DoesNotContain("SourceControl", r.ReadToEnd());
           }
         }
-        Directory.Delete(Out(p, ".."), true);
       }
     }
 
@@ -93,11 +91,10 @@ namespace Tests
     {
       using (TestProject p = new TestProject().Write("Project/Targets/Other.fltar", "<CatapultTarget />"))
       {
-        BehindLicence app = Export(p, "ExportType=\"Template\" TemplateFolder=\"../out\" TemplateName=\"Copy\" " + string.Format(attributes, p.Folder));
+        BehindLicence app = Export(p, "ExportType=\"Template\" TemplateFolder=\"{out}\" TemplateName=\"Copy\" " + string.Format(attributes, p.Folder));
         Assert.Equal(0, app.Code);
         Assert.True(File.Exists(Out(p, kept)));
         Assert.False(File.Exists(Out(p, dropped)));
-        Directory.Delete(Out(p, ""), true);
       }
     }
   }

@@ -8,22 +8,27 @@ namespace Tests
   {
     private static TestProject Project(string destination, string target = "<Destination Name=\"Site.fldes\" />")
     {
-      TestProject p = new TestProject().Write("Project/Targets/HTML5.fltar", "<CatapultTarget>" + target + "</CatapultTarget>");
+      return Project(new TestProject(), destination, target);
+    }
+
+    private static TestProject Project(TestProject p, string destination, string target = "<Destination Name=\"Site.fldes\" />")
+    {
+      p.Write("Project/Targets/HTML5.fltar", "<CatapultTarget>" + target + "</CatapultTarget>");
       return p.Write("Project/Destinations/Site.fldes", destination);
     }
 
     [Fact]
     public void PublishesTheOutputToAFolder()
     {
-      using (TestProject p = Project("<CatapultDestination PublishType=\"FileSystem\" Directory=\"../site\" />"))
+      using (TestProject p = new TestProject())
       {
+        string site = p.Folder + "_out";
+        Project(p, "<CatapultDestination PublishType=\"FileSystem\" Directory=\"../" + Path.GetFileName(site) + "\" />");
         BehindLicence app = p.Build("-publishTarget");
         Assert.Equal(0, app.Code);
-        string site = Path.Combine(p.Folder, "../site");
         Assert.Equal(p.Read("Output/HTML5/Sub/Other.htm"), File.ReadAllText(Path.Combine(site, "Sub/Other.htm")));
         Assert.True(File.Exists(Path.Combine(site, "Default.htm")));
         Assert.Contains("Publish complete.", app.Out);
-        Directory.Delete(site, true);
       }
     }
 
