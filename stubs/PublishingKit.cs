@@ -210,19 +210,21 @@ namespace B3.PublishingKit
   internal class FtpTransport : Transport
   {
     private readonly Publisher mPublisher;
-    private readonly string mBase;
+    private readonly string mServer;
+    private readonly string mDirectory;
     private readonly HashSet<string> mFolders = new HashSet<string>();
 
     public FtpTransport(Publisher publisher)
     {
       mPublisher = publisher;
-      string directory = (publisher.Directory ?? "").Trim('/');
-      mBase = "ftp://" + publisher.Host + ":" + (publisher.Port > 0 ? publisher.Port : 21) + "/" + (directory.Length > 0 ? directory + "/" : "");
+      mServer = "ftp://" + publisher.Host + ":" + (publisher.Port > 0 ? publisher.Port : 21) + "/";
+      mDirectory = (publisher.Directory ?? "").Trim('/');
     }
 
-    private FtpWebRequest Request(string name, string method)
+    /// <summary>A request for a path below the server's root.</summary>
+    private FtpWebRequest Request(string path, string method)
     {
-      FtpWebRequest request = (FtpWebRequest)WebRequest.Create(mBase + string.Join("/", name.Split('/').Select(Uri.EscapeDataString)));
+      FtpWebRequest request = (FtpWebRequest)WebRequest.Create(mServer + string.Join("/", path.Split('/').Select(Uri.EscapeDataString)));
       request.Method = method;
       request.EnableSsl = mPublisher.Method == PublishMethod.Ftps;
       request.UsePassive = mPublisher.ConnectionMode == ConnectionMode.Passive;
@@ -234,7 +236,7 @@ namespace B3.PublishingKit
 
     private string Call(string name, string method)
     {
-      using (FtpWebResponse response = (FtpWebResponse)Request(name, method).GetResponse())
+      using (FtpWebResponse response = (FtpWebResponse)Request(Join(mDirectory, name), method).GetResponse())
       using (StreamReader reader = new StreamReader(response.GetResponseStream()))
       {
         return reader.ReadToEnd();
@@ -246,7 +248,7 @@ namespace B3.PublishingKit
     {
       try
       {
-        using (FtpWebResponse response = (FtpWebResponse)Request(name, WebRequestMethods.Ftp.GetDateTimestamp).GetResponse())
+        using (FtpWebResponse response = (FtpWebResponse)Request(Join(mDirectory, name), WebRequestMethods.Ftp.GetDateTimestamp).GetResponse())
         {
           if (response.LastModified.ToUniversalTime() < local.LastWriteTimeUtc)
           {
@@ -260,7 +262,7 @@ namespace B3.PublishingKit
       }
       try
       {
-        using (FtpWebResponse response = (FtpWebResponse)Request(name, WebRequestMethods.Ftp.GetFileSize).GetResponse())
+        using (FtpWebResponse response = (FtpWebResponse)Request(Join(mDirectory, name), WebRequestMethods.Ftp.GetFileSize).GetResponse())
         {
           return response.ContentLength == local.Length;
         }
@@ -271,19 +273,21 @@ namespace B3.PublishingKit
       }
     }
 
+    /// <summary>Makes the folders of the path that this connection has not made yet.</summary>
     public override void Put(string localPath, string name)
     {
+      string path = Join(mDirectory, name);
       string folder = "";
-      foreach (string part in name.Split('/').Reverse().Skip(1).Reverse())
+      foreach (string part in path.Split('/').Reverse().Skip(1).Reverse())
       {
         folder = Join(folder, part);
         if (mFolders.Add(folder))
         {
-          try { Call(folder, WebRequestMethods.Ftp.MakeDirectory); }
+          try { Request(folder, WebRequestMethods.Ftp.MakeDirectory).GetResponse().Close(); }
           catch (WebException) { }
         }
       }
-      FtpWebRequest request = Request(name, WebRequestMethods.Ftp.UploadFile);
+      FtpWebRequest request = Request(path, WebRequestMethods.Ftp.UploadFile);
       using (Stream stream = request.GetRequestStream())
       using (FileStream file = File.OpenRead(localPath))
       {
@@ -341,10 +345,12 @@ namespace B3.PublishingKit
       return attributes.Size == local.Length && attributes.LastWriteTimeUtc >= local.LastWriteTimeUtc;
     }
 
+    /// <summary>Makes the missing folders of the path, the destination's directory among them.</summary>
     public override void Put(string localPath, string name)
     {
-      string folder = mBase;
-      foreach (string part in name.Split('/').Reverse().Skip(1).Reverse())
+      string path = mBase + "/" + name;
+      string folder = path.StartsWith("/") ? "" : ".";
+      foreach (string part in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Reverse().Skip(1).Reverse())
       {
         folder += "/" + part;
         if (!mClient.Exists(folder))
@@ -354,7 +360,7 @@ namespace B3.PublishingKit
       }
       using (FileStream file = File.OpenRead(localPath))
       {
-        mClient.UploadFile(file, mBase + "/" + name, true);
+        mClient.UploadFile(file, path, true);
       }
     }
 
