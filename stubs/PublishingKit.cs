@@ -102,7 +102,7 @@ namespace B3.PublishingKit
     {
       using (Transport transport = Open())
       {
-        List<string> names = new List<string>();
+        HashSet<string> names = new HashSet<string>();
         List<string> sent = new List<string>();
         foreach (IUrl file in Files)
         {
