@@ -1324,29 +1324,22 @@ namespace Console.CatapultCompiler
       // Before the first BuildTarget call there is no status to count into, so entries logged
       // during loading or publishing before any build are not tallied. After a build they go into
       // that build's status until the next build replaces it.
-      if (mCurrentBuildStatus == null)
-      {
-        return;
-      }
-
-      if (e.ErrorID == -1)
-      {
-        return;
-      }
-
       // The error tally is keyed by ErrorID and updated under mBuildSync, so entries logged from
       // more than one thread can't lose increments. Only entries with a real ErrorID are counted;
-      // -1 means the entry is not tied to any coded error.
-      lock (mBuildSync)
+      // -1 means the entry is not tied to any coded error. Every entry is still sent below.
+      if (mCurrentBuildStatus != null && e.ErrorID != -1)
       {
-        if (!mCurrentBuildStatus.ErrorCount.ContainsKey(e.ErrorID))
+        lock (mBuildSync)
         {
-          mCurrentBuildStatus.ErrorCount.Add(e.ErrorID, 0);
-        }
+          if (!mCurrentBuildStatus.ErrorCount.ContainsKey(e.ErrorID))
+          {
+            mCurrentBuildStatus.ErrorCount.Add(e.ErrorID, 0);
+          }
 
-        // For example, three entries logged with ErrorID 140006 leave ErrorCount[140006] at 3. The
-        // first one adds the key with 0, and each entry then adds one.
-        mCurrentBuildStatus.ErrorCount[e.ErrorID] = mCurrentBuildStatus.ErrorCount[e.ErrorID] + 1;
+          // For example, three entries logged with ErrorID 140006 leave ErrorCount[140006] at 3. The
+          // first one adds the key with 0, and each entry then adds one.
+          mCurrentBuildStatus.ErrorCount[e.ErrorID] = mCurrentBuildStatus.ErrorCount[e.ErrorID] + 1;
+        }
       }
 
       //Sending build log entries, we limit these with a flag since they can be a bit excessive.
