@@ -1554,10 +1554,12 @@ namespace Console.CatapultCompiler
           // Update p
           if (unboundProjectUrl != null)
           {
-            CatapultProject tempproject = new CatapultProject();
-            tempproject.Load(unboundProjectUrl);
-            tempproject.RemoveSourceControl();
-            tempproject.Save();
+            using (CatapultProject tempproject = new CatapultProject())
+            {
+              tempproject.Load(unboundProjectUrl);
+              tempproject.RemoveSourceControl();
+              tempproject.Save();
+            }
             p.SourceUrl = unboundProjectUrl;
           }
         }

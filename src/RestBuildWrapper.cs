@@ -220,6 +220,7 @@ namespace Console.CatapultCompiler
 			// False on both a failed connection and a non-2xx status; callers here drop the
 			// result.
 			var success = (response != null) && response.IsSuccessStatusCode;
+			response?.Dispose();
 			
 			return success;
 		}
