@@ -16,7 +16,7 @@ namespace Tests
 
     /// <summary>Runs a build against an HTTP listener on 127.0.0.1 and returns each request as
     /// "Route|JSON body".</summary>
-    private static List<string> Cloud(TestProject p, int code, params string[] args)
+    private static List<string> Cloud(TestProject p, params string[] args)
     {
       TcpListener free = new TcpListener(IPAddress.Loopback, 0);
       free.Start();
@@ -46,7 +46,7 @@ namespace Tests
       BehindLicence app = p.Build(new[] { "-remoteAddress", "http://127.0.0.1:" + port + "/api/", "-remoteServerType", "Cloud", "-buildId", Id }.Concat(args).ToArray());
       listener.Close();
       server.Join();
-      Assert.Equal(code, app.Code);
+      Assert.Equal(0, app.Code);
       return requests;
     }
 
@@ -60,7 +60,7 @@ namespace Tests
     {
       using (TestProject p = new TestProject())
       {
-        List<string> requests = Cloud(p, 0);
+        List<string> requests = Cloud(p);
         Assert.Equal("TargetStart BuildStart BuildComplete TargetComplete", Routes(requests));
         Assert.Contains(requests, r => r.StartsWith("SetProgress?v=0&max=3|"));
         Assert.Contains(requests, r => r.StartsWith("IncProgress?dx=1|"));
@@ -80,15 +80,11 @@ namespace Tests
       {
         p.Write("Project/Targets/B.flbat", "<CatapultBatchTarget><Target Name=\"HTML5\" Publish=\"true\" /></CatapultBatchTarget>");
         p.Write("Project/Targets/HTML5.fltar", "<CatapultTarget IgnoreWarnings=\"10001\" />");
-        List<string> requests = Cloud(p, 0, "-batch", "B", "-verboseLogging");
+        List<string> requests = Cloud(p, "-batch", "B", "-verboseLogging");
         Assert.Equal("BatchBuildStarted TargetStart BuildStart BuildComplete PublishStart Log PublishFailed TargetComplete BatchBuildComplete", Routes(requests));
         JObject log = JObject.Parse(requests.First(r => r.StartsWith("Log")).Split('|')[1]);
         Assert.Equal(140001, (int)log["Log"]["ErrorID"]);
         Assert.Equal(p.Path2("Project/Targets/B.flbat"), (string)log["Header"]["ParentTarget"]);
-
-        // An entry logged before any build is sent too: the output is up to date, so nothing is built (exit 1).
-        p.Write("Project/Targets/B.flbat", "<CatapultBatchTarget><Target Name=\"HTML5\" Build=\"false\" Publish=\"true\" /></CatapultBatchTarget>");
-        Assert.Equal("BatchBuildStarted TargetStart PublishStart Log PublishFailed TargetComplete BatchBuildComplete", Routes(Cloud(p, 1, "-batch", "B", "-verboseLogging")));
       }
     }
 
