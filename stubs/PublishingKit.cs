@@ -160,6 +160,8 @@ namespace B3.PublishingKit
   /// <summary>One connection to a destination; names are '/' paths below its directory.</summary>
   internal abstract class Transport : IDisposable
   {
+    private readonly HashSet<string> mFolders = new HashSet<string>();
+
     /// <summary>True when the remote file has the local file's size and is not older.</summary>
     public abstract bool IsCurrent(string name, FileInfo local);
     public abstract void Put(string localPath, string name);
@@ -170,6 +172,18 @@ namespace B3.PublishingKit
     protected static string Join(string folder, string name)
     {
       return folder.Length == 0 ? name : folder + "/" + name;
+    }
+
+    /// <summary>The folders above the path, from the top, that this connection has not come to yet.</summary>
+    protected IEnumerable<string> NewFolders(string path)
+    {
+      for (int slash = path.IndexOf('/', 1); slash > 0; slash = path.IndexOf('/', slash + 1))
+      {
+        if (mFolders.Add(path.Substring(0, slash)))
+        {
+          yield return path.Substring(0, slash);
+        }
+      }
     }
   }
 
@@ -212,7 +226,6 @@ namespace B3.PublishingKit
     private readonly Publisher mPublisher;
     private readonly string mServer;
     private readonly string mDirectory;
-    private readonly HashSet<string> mFolders = new HashSet<string>();
 
     public FtpTransport(Publisher publisher)
     {
@@ -277,15 +290,10 @@ namespace B3.PublishingKit
     public override void Put(string localPath, string name)
     {
       string path = Join(mDirectory, name);
-      string folder = "";
-      foreach (string part in path.Split('/').Reverse().Skip(1).Reverse())
+      foreach (string folder in NewFolders(path))
       {
-        folder = Join(folder, part);
-        if (mFolders.Add(folder))
-        {
-          try { Request(folder, WebRequestMethods.Ftp.MakeDirectory).GetResponse().Close(); }
-          catch (WebException) { }
-        }
+        try { Request(folder, WebRequestMethods.Ftp.MakeDirectory).GetResponse().Close(); }
+        catch (WebException) { }
       }
       FtpWebRequest request = Request(path, WebRequestMethods.Ftp.UploadFile);
       using (Stream stream = request.GetRequestStream())
@@ -345,14 +353,13 @@ namespace B3.PublishingKit
       return attributes.Size == local.Length && attributes.LastWriteTimeUtc >= local.LastWriteTimeUtc;
     }
 
-    /// <summary>Makes the missing folders of the path, the destination's directory among them.</summary>
+    /// <summary>Makes the missing folders of the path that this connection has not made yet, the
+    /// destination's directory among them.</summary>
     public override void Put(string localPath, string name)
     {
       string path = mBase + "/" + name;
-      string folder = path.StartsWith("/") ? "" : ".";
-      foreach (string part in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Reverse().Skip(1).Reverse())
+      foreach (string folder in NewFolders(path))
       {
-        folder += "/" + part;
         if (!mClient.Exists(folder))
         {
           mClient.CreateDirectory(folder);
