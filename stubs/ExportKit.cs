@@ -157,11 +157,13 @@ namespace B3.CatapultProjectKit
 
       if (!template && options.ExportType == ExportOutputType.CatapultProject && creator != null && projectCopy != null)
       {
-        CatapultProject copy = new CatapultProject();
-        copy.Load(projectCopy);
-        if (initializeCreator != null)
+        using (CatapultProject copy = new CatapultProject())
         {
-          initializeCreator(copy, creator);
+          copy.Load(projectCopy);
+          if (initializeCreator != null)
+          {
+            initializeCreator(copy, creator);
+          }
         }
         Url package = new Url(destination + "." + CatapultProject.PackageExtension);
         creator.CreatePackage(package);
