@@ -216,7 +216,7 @@ namespace Console.CatapultCompiler
       if (!FileSystem.DoesFileExist(projectUrl))
       {
         DisableJob(job);
-        RaiseCodedException(S.Get(9, @"The project file {0} does not exist."), 2006, projectUrl.ToFileSystemPath());
+        RaiseCodedException(S.Get(9, @"The project file {0} does not exist."), CatapultCompilerConsoleReturnCodes.ProjectFileDoesNotExist, projectUrl.ToFileSystemPath());
       }
 
       using (CatapultProject proj = new CatapultProject())
@@ -236,7 +236,7 @@ namespace Console.CatapultCompiler
           if (!FileSystem.DoesFileExist(batchUrl))
           {
             DisableJob(job);
-            RaiseCodedException(S.Get(194, @"The batch file {0} does not exist."), 2007, batchUrl.ToFileSystemPath());
+            RaiseCodedException(S.Get(194, @"The batch file {0} does not exist."), CatapultCompilerConsoleReturnCodes.BatchFileDoesNotExist, batchUrl.ToFileSystemPath());
           }
 
           CatapultBatchTargetFile batchTarget = proj.LoadBatchTarget(batchUrl);
@@ -318,7 +318,7 @@ namespace Console.CatapultCompiler
           // project or batch file.
           if (!found)
           {
-            RaiseCodedException(S.Get(198, @"The target file {0} does not exist."), 2010, targetName);
+            RaiseCodedException(S.Get(198, @"The target file {0} does not exist."), CatapultCompilerConsoleReturnCodes.TargetNotFound, targetName);
           }
         }
         else
@@ -607,7 +607,7 @@ namespace Console.CatapultCompiler
       if (!FileSystem.DoesFileExist(projectUrl))
       {
         DisableJob(job);
-        RaiseCodedException(S.Get(9, @"The project file {0} does not exist."), 2006, projectUrl.ToFileSystemPath());
+        RaiseCodedException(S.Get(9, @"The project file {0} does not exist."), CatapultCompilerConsoleReturnCodes.ProjectFileDoesNotExist, projectUrl.ToFileSystemPath());
       }
 
       bool successful = false;
@@ -621,7 +621,7 @@ namespace Console.CatapultCompiler
         UrlList files = proj.CollectCatapultFiles(proj.ExportProjectFileFolder, CatapultExportProjectFile.FilePatterns);
         if (files.Count == 0)
         {
-          RaiseCodedException(S.Get(199, @"The export project file {0} does not exist."), 3001, exportFileName);
+          RaiseCodedException(S.Get(199, @"The export project file {0} does not exist."), CatapultCompilerConsoleReturnCodes.MissingExportProjectFiles, exportFileName);
         }
 
         Url exportProjectUrl = null;
@@ -640,12 +640,12 @@ namespace Console.CatapultCompiler
 
         if (exportProjectUrl == null)
         {
-          RaiseCodedException(S.Get(199, @"The export project file {0} does not exist."), 3001, exportFileName);
+          RaiseCodedException(S.Get(199, @"The export project file {0} does not exist."), CatapultCompilerConsoleReturnCodes.MissingExportProjectFiles, exportFileName);
         }
 
         if (!FileSystem.DoesFileExist(exportProjectUrl))
         {
-          RaiseCodedException(S.Get(199, @"The export project file {0} does not exist."), 3001, exportProjectUrl.ToFileSystemPath());
+          RaiseCodedException(S.Get(199, @"The export project file {0} does not exist."), CatapultCompilerConsoleReturnCodes.MissingExportProjectFiles, exportProjectUrl.ToFileSystemPath());
         }
 
         // Create set of options;
@@ -660,7 +660,7 @@ namespace Console.CatapultCompiler
         catch (Exception)
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(200, @"Unable to parse export project file {0}"), 3002, exportProjectUrl.ToFileSystemPath());
+          RaiseCodedException(S.Get(200, @"Unable to parse export project file {0}"), CatapultCompilerConsoleReturnCodes.ExportProjectFileOptionsError, exportProjectUrl.ToFileSystemPath());
         }
 
         // The checks run on the project-less options, so fields that are resolved against the
@@ -721,7 +721,7 @@ namespace Console.CatapultCompiler
         }
       }
 
-      return successful ? 0 : 3003;
+      return successful ? 0 : CatapultCompilerConsoleReturnCodes.ExportProjectFailed;
     }
 
     /// <summary>
@@ -737,13 +737,13 @@ namespace Console.CatapultCompiler
         if (testOptions.TemplateFolder == null || testOptions.TemplateFolder.IsEmpty)
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(214, "Unable to export project: The template path has not been set in the export project file."), 3007, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(214, "Unable to export project: The template path has not been set in the export project file."), CatapultCompilerConsoleReturnCodes.ExportProjectTemplateFolderNotSet, sourcePath.ToFileSystemPath());
         }
 
         if (String.IsNullOrEmpty(testOptions.TemplateName))
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(215, "Unable to export project: The template name has not been set in the export project file."), 3006, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(215, "Unable to export project: The template name has not been set in the export project file."), CatapultCompilerConsoleReturnCodes.ExportProjectTemplateNameNotSet, sourcePath.ToFileSystemPath());
         }
       }
       else
@@ -751,13 +751,13 @@ namespace Console.CatapultCompiler
         if (String.IsNullOrEmpty(testOptions.DestinationName))
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(216, "Unable to export project: The export destination name has not been set in the export project file."), 3004, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(216, "Unable to export project: The export destination name has not been set in the export project file."), CatapultCompilerConsoleReturnCodes.ExportProjectDestinationNameNotSet, sourcePath.ToFileSystemPath());
         }
 
         if (String.IsNullOrEmpty(testOptions.DestinationPath))
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(217, "Unable to export project: The export destination path has not been set in the export project file."), 3005, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(217, "Unable to export project: The export destination path has not been set in the export project file."), CatapultCompilerConsoleReturnCodes.ExportProjectDestinationPathNotSet, sourcePath.ToFileSystemPath());
         }
       }
 
@@ -766,13 +766,13 @@ namespace Console.CatapultCompiler
         if (testOptions.TargetPath == null || testOptions.TargetPath.IsEmpty)
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(218, "Unable to export project: The export target file has not been set in the export project file."), 3008, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(218, "Unable to export project: The export target file has not been set in the export project file."), CatapultCompilerConsoleReturnCodes.ExportProjectTargetPathNotSet, sourcePath.ToFileSystemPath());
         }
 
         if (!testOptions.TargetPath.DoesFileExist())
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(219, "Unable to export project: The target file set in the export project file does not exist."), 3009, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(219, "Unable to export project: The target file set in the export project file does not exist."), CatapultCompilerConsoleReturnCodes.ExportProjectTargetPathNotFound, sourcePath.ToFileSystemPath());
         }
       }
       else if (testOptions.DestinationType == ExportProjectType.XhtmlConditional)
@@ -780,7 +780,7 @@ namespace Console.CatapultCompiler
         if (String.IsNullOrEmpty(testOptions.ConditionTagExpression))
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(220, "Unable to export project: The conditional expression has not been set in the export project file."), 3010, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(220, "Unable to export project: The conditional expression has not been set in the export project file."), CatapultCompilerConsoleReturnCodes.ExportProjectConditionalExpressionNotSet, sourcePath.ToFileSystemPath());
         }
       }
       else if (testOptions.DestinationType == ExportProjectType.FileTags)
@@ -788,7 +788,7 @@ namespace Console.CatapultCompiler
         if (String.IsNullOrEmpty(testOptions.FileTagExpression))
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(221, "Unable to export project: The file tag expression has not been set in the export project file."), 3011, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(221, "Unable to export project: The file tag expression has not been set in the export project file."), CatapultCompilerConsoleReturnCodes.ExportProjectFileTagExpressionNotSet, sourcePath.ToFileSystemPath());
         }
       }
       else if (testOptions.DestinationType == ExportProjectType.FilesToFolder)
@@ -808,7 +808,7 @@ namespace Console.CatapultCompiler
         if (files.Count == 0)
         {
           DisableJob(job);
-          RaiseCodedException(S.Get(222, "Unable to export project: No files have been selected to export."), 3012, sourcePath.ToFileSystemPath());
+          RaiseCodedException(S.Get(222, "Unable to export project: No files have been selected to export."), CatapultCompilerConsoleReturnCodes.ExportProjectManualSelectionNoFiles, sourcePath.ToFileSystemPath());
         }
       }
     }
