@@ -281,7 +281,7 @@ namespace Console.CatapultCompiler
           // relative file name, and only the first match is used.
           foreach (Url url in files)
           {
-            string relativeFile = ((IUrl)url.ToRelative(proj.TargetFolder)).ToString();
+            string relativeFile = url.ToRelative(proj.TargetFolder).ToString();
             string relativeName = url.ToRelativeFileName(proj.TargetFolder);
 
             // Find target.
@@ -627,7 +627,7 @@ namespace Console.CatapultCompiler
         Url exportProjectUrl = null;
         foreach (Url url in files)
         {
-          string relativeFile = ((IUrl)url.ToRelative(proj.ExportProjectFileFolder)).ToString();
+          string relativeFile = url.ToRelative(proj.ExportProjectFileFolder).ToString();
           string relativeName = url.ToRelativeFileName(proj.ExportProjectFileFolder);
 
           // Find target.
@@ -989,7 +989,7 @@ namespace Console.CatapultCompiler
 
         // A destination the target names must also be one the project lists. Otherwise it is
         // logged and skipped.
-        if (!projectDestinations.Contains((IUrl)destination))
+        if (!projectDestinations.Contains(destination))
         {
           LogError(target.Name, String.Format(S.Get(201, "Publish failed: Destination file not found: {0}"), destination.ToString()), SharedStrings.Publisher, target.SourceUrl.ToFileSystemPath(), 140003);
           continue;
@@ -1375,7 +1375,7 @@ namespace Console.CatapultCompiler
       if (file != null)
       {
         basename = file.SourceUrl.GetFileName();
-        relativeFile = ((IUrl)file.SourceUrl.ToRelative(proj.TargetFolder)).ToString();
+        relativeFile = file.SourceUrl.ToRelative(proj.TargetFolder).ToString();
         relativeName = file.SourceUrl.ToRelativeFileName(proj.TargetFolder);
       }
       else
@@ -1524,8 +1524,7 @@ namespace Console.CatapultCompiler
       p.CopyFiles.Add(oldUrl, newUrl);
 
       // Remove bindings
-      bool fHasSourceControl = project.HasSourceControl();
-      if (fHasSourceControl)
+      if (project.HasSourceControl())
       {
         LogLine(S.Get(205, "The project you are zipping is current bound to source control. JalriVel will remove the binding from the zipped copy of the project."));
 
