@@ -231,7 +231,7 @@ namespace Console.CatapultCompiler
         if (batchName != null)
         {
           batchUrl = proj.GetBatchTargetUrl(batchName);
-          String batchdir = batchUrl.ToFileSystemPath();
+          String batchPath = batchUrl.ToFileSystemPath();
 
           if (!FileSystem.DoesFileExist(batchUrl))
           {
@@ -247,7 +247,7 @@ namespace Console.CatapultCompiler
           foreach (ProcessTarget target in batchTarget.Targets)
           {
             // Set Parent Process Target
-            target.ParentTarget = batchdir;
+            target.ParentTarget = batchPath;
 
             // Make sure build/publish are set, remote build params tack over the params in the batch/target file for  requested target(s) if defined.
             if (useRemoteArguments)
@@ -1540,10 +1540,10 @@ namespace Console.CatapultCompiler
 
           // Move files to temp dir
           FileSystem.Shared.TryCopyContents(FileCopy.SkipExisting, p.SourceUrl.ToFolder(), tempdir, "*.*");
-          UrlList folders = FileSystem.Shared.CollectFiles(tempdir, "*");
-          foreach (Url folder in folders)
+          UrlList files = FileSystem.Shared.CollectFiles(tempdir, "*");
+          foreach (Url file in files)
           {
-            IUrl tempfile = tempdir.AddFile(folder.Name);
+            IUrl tempfile = tempdir.AddFile(file.Name);
             if (tempfile.HasExtensionIn("flprj"))
             {
               unboundProjectUrl = tempfile as Url;
@@ -1576,7 +1576,7 @@ namespace Console.CatapultCompiler
     {
       String assemblyName = "B3.ContentAnalyzerKit";
       String className = "ContentAnalyzer";
-      String namespaceString = assemblyName + "." + className;
+      String typeName = assemblyName + "." + className;
 
       Url path = new Url("app:" + assemblyName + ".dll");
       if (!path.DoesFileExist())
@@ -1590,7 +1590,7 @@ namespace Console.CatapultCompiler
       }
 
       Assembly assembly = Assembly.LoadFrom(path.ToFileSystemPath());
-      Type type = assembly.GetType(namespaceString);
+      Type type = assembly.GetType(typeName);
       ConstructorInfo cons = type.GetConstructor(new Type[] { });
       IContentAnalyzer analyzer = (IContentAnalyzer)cons.Invoke(null);
       analyzer.AttachProject(project);
