@@ -1530,37 +1530,34 @@ namespace Console.CatapultCompiler
 
         // workaround for remove binding, we must use a tempdir
         // change p.SourceUrl to tempdir
-        if (true)
+        // The contents are copied with existing files skipped, and the last .flprj found in the
+        // copy becomes the package source. If none is found, SourceUrl still points at the bound
+        // project.
+        IUrl tempdir = Url.GenerateTemporaryDirectory();
+        Url unboundProjectUrl = null;
+
+        // Move files to temp dir
+        FileSystem.Shared.TryCopyContents(FileCopy.SkipExisting, p.SourceUrl.ToFolder(), tempdir, "*.*");
+        UrlList files = FileSystem.Shared.CollectFiles(tempdir, "*");
+        foreach (Url file in files)
         {
-          // The contents are copied with existing files skipped, and the last .flprj found in the
-          // copy becomes the package source. If none is found, SourceUrl still points at the bound
-          // project.
-          IUrl tempdir = Url.GenerateTemporaryDirectory();
-          Url unboundProjectUrl = null;
-
-          // Move files to temp dir
-          FileSystem.Shared.TryCopyContents(FileCopy.SkipExisting, p.SourceUrl.ToFolder(), tempdir, "*.*");
-          UrlList files = FileSystem.Shared.CollectFiles(tempdir, "*");
-          foreach (Url file in files)
+          IUrl tempfile = tempdir.AddFile(file.Name);
+          if (tempfile.HasExtensionIn("flprj"))
           {
-            IUrl tempfile = tempdir.AddFile(file.Name);
-            if (tempfile.HasExtensionIn("flprj"))
-            {
-              unboundProjectUrl = tempfile as Url;
-            }
+            unboundProjectUrl = tempfile as Url;
           }
+        }
 
-          // Update p
-          if (unboundProjectUrl != null)
+        // Update p
+        if (unboundProjectUrl != null)
+        {
+          using (CatapultProject tempproject = new CatapultProject())
           {
-            using (CatapultProject tempproject = new CatapultProject())
-            {
-              tempproject.Load(unboundProjectUrl);
-              tempproject.RemoveSourceControl();
-              tempproject.Save();
-            }
-            p.SourceUrl = unboundProjectUrl;
+            tempproject.Load(unboundProjectUrl);
+            tempproject.RemoveSourceControl();
+            tempproject.Save();
           }
+          p.SourceUrl = unboundProjectUrl;
         }
       }
     }
